@@ -3,6 +3,7 @@
 // in the current folder. Each <entry> element's location attribute is the entry's full path,
 // and its other attributes are the entry's properties.
 using System.Collections.Generic;
+using System.IO;
 using System.Xml;
 
 namespace System.DirectoryServices
@@ -73,7 +74,7 @@ namespace System.DirectoryServices
 		private static XmlDocument LoadMetabase()
 		{
 			XmlDocument doc = new XmlDocument();
-			if (IO.File.Exists(MetabaseFile))
+			if (File.Exists(MetabaseFile))
 				doc.Load(MetabaseFile);
 			else
 				doc.AppendChild(doc.CreateElement("metabase"));
